@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Text;
 using System.Text.Json;
+using System.Threading;
 
 namespace KSP2MpMaster;
 
@@ -20,6 +21,25 @@ public static class Program
         DefaultIgnoreCondition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull,
         WriteIndented = false,
     };
+
+    public static void Main(string[] args)
+    {
+        var requested = args.Length > 0 && int.TryParse(args[0], out var p) ? p : DefaultPort;
+        var port = FindAvailablePort(requested);
+        var listener = CreateListener($"http://+:{port}/");
+        listener.Start();
+        if (port != requested)
+            Console.WriteLine($"Port {requested} busy, using {port}.");
+        Console.WriteLine($"KSP2 master server listening on http://0.0.0.0:{port}/ (Ctrl+C to stop)");
+        Console.CancelKeyPress += (_, e) => { e.Cancel = true; listener.Stop(); };
+        while (listener.IsListening)
+        {
+            HttpListenerContext ctx;
+            try { ctx = listener.GetContext(); }
+            catch (HttpListenerException) { break; }
+            ThreadPool.QueueUserWorkItem(_ => Handle(ctx));
+        }
+    }
 
     public static int FindAvailablePort(int requestedPort, int maxAttempts = 20)
     {
@@ -73,6 +93,7 @@ public static class Program
                 return;
             }
 
+            RemoveExpired();
             var path = req.Url?.AbsolutePath?.TrimEnd('/') ?? "";
             if (string.IsNullOrEmpty(path)) path = "/";
 
@@ -101,7 +122,7 @@ public static class Program
                             password = s.Password,
                             version = s.Version,
                             protocol = s.Protocol,
-                            lastSeen = s.LastSeenUnix,
+                            lastSeenUnix = s.LastSeenUnix,
                         })
                         .ToList();
                     WriteJson(res, 200, new { servers = list });
@@ -179,6 +200,14 @@ public static class Program
             }
             catch { /* ignore */ }
         }
+    }
+
+    static void RemoveExpired()
+    {
+        var cutoff = DateTimeOffset.UtcNow.ToUnixTimeSeconds() - TtlSeconds;
+        foreach (var kv in Servers)
+            if (kv.Value.LastSeenUnix < cutoff && Servers.TryRemove(kv))
+                Console.WriteLine($"[{DateTime.Now:HH:mm:ss}] EXPIRE  {kv.Value.Name} {kv.Value.Ip}:{kv.Value.Port}");
     }
 
     static string ResolveClientIp(HttpListenerRequest req)
