@@ -152,8 +152,9 @@ namespace KSP2MultiplayerRedux.Networking
             if (colon < 0) return null;
             var a = obj.IndexOf('"', colon + 1);
             if (a < 0) return null;
-            var b = obj.IndexOf('"', a + 1);
-            if (b < 0) return null;
+            var b = a + 1;
+            while (b < obj.Length && obj[b] != '"') b += obj[b] == '\\' ? 2 : 1;
+            if (b >= obj.Length) return null;
             return obj.Substring(a + 1, b - a - 1).Replace("\\\"", "\"").Replace("\\\\", "\\");
         }
 

@@ -128,6 +128,8 @@ namespace KSP2MultiplayerRedux.Networking
                 existing.Name = name;
                 existing.LastUsedUnix = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
                 if (favorite) existing.Favorite = true;
+                _entries.Remove(existing);
+                _entries.Insert(0, existing);
             }
             else
             {
@@ -196,8 +198,9 @@ namespace KSP2MultiplayerRedux.Networking
             if (colon < 0) return null;
             var q1 = obj.IndexOf('"', colon + 1);
             if (q1 < 0) return null;
-            var q2 = obj.IndexOf('"', q1 + 1);
-            if (q2 < 0) return null;
+            var q2 = q1 + 1;
+            while (q2 < obj.Length && obj[q2] != '"') q2 += obj[q2] == '\\' ? 2 : 1;
+            if (q2 >= obj.Length) return null;
             return Unescape(obj.Substring(q1 + 1, q2 - q1 - 1));
         }
 
