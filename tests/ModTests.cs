@@ -40,6 +40,10 @@ namespace Tests
             return listener;
         }
 
+        static (string, bool, string, int, bool, string) Settings() =>
+            (MasterServerConfig.Url, MasterServerConfig.Enabled, MasterServerConfig.ServerName,
+             MasterServerConfig.MaxPlayers, MasterServerConfig.Password, MasterServerConfig.WarpMode);
+
         [Fact]
         public void SettingsComeFromMasterJson()
         {
@@ -47,21 +51,11 @@ namespace Tests
             WriteConfig("{\"Url\": \"http://master.test:9000/\", \"Enabled\": false, \"ServerName\": \"Base \\\"Kerbin\\\"\"," +
                         " \"MaxPlayers\": 12, \"Password\": true, \"WarpMode\": \"hostonly\"}");
             MasterServerConfig.Reload();
-            Assert.Equal("http://master.test:9000", MasterServerConfig.Url);
-            Assert.False(MasterServerConfig.Enabled);
-            Assert.Equal("Base \"Kerbin\"", MasterServerConfig.ServerName);
-            Assert.Equal(12, MasterServerConfig.MaxPlayers);
-            Assert.True(MasterServerConfig.Password);
-            Assert.Equal("HostOnly", MasterServerConfig.WarpMode);
+            Assert.Equal(("http://master.test:9000", false, "Base \"Kerbin\"", 12, true, "HostOnly"), Settings());
 
             WriteConfig("{\"MaxPlayers\": 65, \"WarpMode\": \"fast\"}");
             MasterServerConfig.Reload();
-            Assert.Equal("http://127.0.0.1:8700", MasterServerConfig.Url);
-            Assert.True(MasterServerConfig.Enabled);
-            Assert.Equal("", MasterServerConfig.ServerName);
-            Assert.Equal(8, MasterServerConfig.MaxPlayers);
-            Assert.False(MasterServerConfig.Password);
-            Assert.Equal("Vote", MasterServerConfig.WarpMode);
+            Assert.Equal(("http://127.0.0.1:8700", true, "", 8, false, "Vote"), Settings());
 
             File.Delete(path);
             MasterServerConfig.Reload();
