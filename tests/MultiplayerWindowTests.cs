@@ -38,7 +38,7 @@ namespace Tests
             Post("{\"id\":\"w-cur\",\"name\":\"Atual\",\"port\":7301,\"ip\":\"203.0.113.41\",\"protocol\":\"3\",\"password\":true}");
             game.RunUntil(() => !MasterServerClient.Instance.IsFetching, 5);
             game.Command("click Atualizar");
-            Assert.True(game.RunUntil(() => game.Render().Contains("Velho"), 5));
+            Assert.True(game.RunUntil(() => !MasterServerClient.Instance.IsFetching, 5));
             var ui = game.Render();
             Assert.Equal("Velho  203.0.113.40:7300  0/8  v0.1  [protocolo incompatível]", Line(ui, "Velho"));
             Assert.Equal("Atual  203.0.113.41:7301  0/8  v  [senha]", Line(ui, "Atual"));
