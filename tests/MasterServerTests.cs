@@ -40,7 +40,9 @@ namespace Tests
             Assert.Equal(before + 1, Count());
             Post("{\"id\":\"m-reg\",\"port\":7001,\"ip\":\"203.0.113.1\",\"players\":3}");
             Assert.Equal(before + 1, Count());
-            Assert.Equal(3, Listed("203.0.113.1", 7001)!.Value.GetProperty("players").GetInt32());
+            var listed = Listed("203.0.113.1", 7001)!.Value;
+            Assert.Equal(3, listed.GetProperty("players").GetInt32());
+            Assert.NotEqual("m-reg", listed.GetProperty("id").GetString());
 
             Assert.Equal(HttpStatusCode.OK, Delete("m-reg"));
             Assert.Equal(before, Count());
@@ -70,7 +72,7 @@ namespace Tests
             var entry = Listed(ip, 7002)!.Value;
             Assert.Equal(ip + ":7002", entry.GetProperty("name").GetString());
             Assert.Equal(8, entry.GetProperty("maxPlayers").GetInt32());
-            Delete(entry.GetProperty("id").GetString());
+            Delete(JsonDocument.Parse(body).RootElement.GetProperty("id").GetString());
         }
 
         [Fact]
@@ -90,13 +92,13 @@ namespace Tests
             Age("m-old", 10);
             Post("{\"id\":\"m-new\",\"port\":7005,\"ip\":\"203.0.113.4\",\"protocol\":\"3\"}");
             var all = Get("/v1/servers").GetProperty("servers").EnumerateArray().ToList();
-            var ids = all.Select(s => s.GetProperty("id").GetString()).ToList();
-            Assert.True(ids.IndexOf("m-new") < ids.IndexOf("m-old"));
+            var ports = all.Select(s => s.GetProperty("port").GetInt32()).ToList();
+            Assert.True(ports.IndexOf(7005) < ports.IndexOf(7004));
             Assert.True(all[0].GetProperty("lastSeenUnix").GetInt64() > 0);
             var v3 = Get("/v1/servers?protocol=3").GetProperty("servers").EnumerateArray()
-                .Select(s => s.GetProperty("id").GetString()).ToList();
-            Assert.Contains("m-new", v3);
-            Assert.DoesNotContain("m-old", v3);
+                .Select(s => s.GetProperty("port").GetInt32()).ToList();
+            Assert.Contains(7005, v3);
+            Assert.DoesNotContain(7004, v3);
             Delete("m-old");
             Delete("m-new");
         }

@@ -89,6 +89,22 @@ namespace Tests
         }
 
         [Fact]
+        public void RowIsAddedAfterTheLabelledSinglePlayerRow()
+        {
+            using var game = NewGame(MasterUrl);
+            var rows = game.MainMenu.rootVisualElement.Q<VisualElement>("MenuRows");
+            rows.Clear();
+            foreach (var text in new[] { "SINGLE PLAYER", "SETTINGS", "EXIT" })
+            {
+                var row = new VisualElement();
+                row.Add(new Label { text = text });
+                rows.Add(row);
+            }
+            game.Frame();
+            Assert.Equal("BTN-KSP2MP-MainMenu", rows.Children().ElementAt(1).name);
+        }
+
+        [Fact]
         public void ExistingMultiplayerRowIsHookedInsteadOfAdded()
         {
             using var game = NewGame(MasterUrl);

@@ -113,7 +113,8 @@ public static class Program
                         .OrderByDescending(s => s.LastSeenUnix)
                         .Select(s => new
                         {
-                            id = s.Id,
+                            // The registered id is the owner's key to renew and delete, so the list shows only its hash.
+                            id = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(Encoding.UTF8.GetBytes(s.Id)))[..16],
                             name = s.Name,
                             ip = s.Ip,
                             port = s.Port,

@@ -172,8 +172,13 @@ namespace KSP2MultiplayerRedux.Networking
             {
                 var i = json.IndexOf('{', pos);
                 if (i < 0) break;
-                var j = json.IndexOf('}', i);
-                if (j < 0) break;
+                var j = i + 1;
+                for (var inString = false; j < json.Length && (inString || json[j] != '}'); j++)
+                {
+                    if (inString && json[j] == '\\') j++;
+                    else if (json[j] == '"') inString = !inString;
+                }
+                if (j >= json.Length) break;
                 var obj = json.Substring(i, j - i + 1);
                 var entry = new ServerEntry
                 {

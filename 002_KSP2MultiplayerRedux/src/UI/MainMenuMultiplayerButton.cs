@@ -306,6 +306,9 @@ namespace KSP2MultiplayerRedux.UI
             var all = root.Query<VisualElement>().ToList();
             foreach (var el in all)
             {
+                // A container would take its first label's text; its labels come next in the list.
+                if (!(el is Label || el is Button) && el.Q<Label>() != null)
+                    continue;
                 var text = GetLabel(el).ToLowerInvariant();
                 if (string.IsNullOrEmpty(text))
                     continue;
