@@ -30,9 +30,9 @@ namespace KSP2MultiplayerRedux.Networking
         public bool IsFetching { get; private set; }
 
         /// <summary>Servidores registados no Master conforme atualizados com a última lista (Atualizar).</summary>
-        public event System.Action OnListUpdated;
+        public event Action OnListUpdated;
 
-        public event System.Action<string> OnRegisterStatus;
+        public event Action<string> OnRegisterStatus;
 
         // ------------------------------------------------------------------
         // Advertise (this server)
@@ -55,7 +55,7 @@ namespace KSP2MultiplayerRedux.Networking
             // before touching the config.
             if (Instance != null && Instance != this) { Destroy(this); return; }
             Instance = this;
-            KSP2MultiplayerRedux.Networking.MasterServerConfig.EnsureLoaded();
+            MasterServerConfig.EnsureLoaded();
         }
 
         /// <summary>
@@ -163,7 +163,7 @@ namespace KSP2MultiplayerRedux.Networking
 
         public void StartAdvertising(int port, string displayName = null, int playerCount = 1, string publicIpOverride = null)
         {
-            KSP2MultiplayerRedux.Networking.MasterServerConfig.Reload();
+            MasterServerConfig.Reload();
             if (!MasterServerConfig.Enabled || string.IsNullOrEmpty(MasterServerConfig.Url))
             {
                 OnRegisterStatus?.Invoke("Master disabled — server not listed publicly.");
@@ -214,8 +214,8 @@ namespace KSP2MultiplayerRedux.Networking
             StopHeartbeat();
             if (_ipDiscoverCo != null) { StopCoroutine(_ipDiscoverCo); _ipDiscoverCo = null; }
             if (string.IsNullOrEmpty(_registeredId)) return;
-            if (!KSP2MultiplayerRedux.Networking.MasterServerConfig.Enabled
-                || string.IsNullOrEmpty(KSP2MultiplayerRedux.Networking.MasterServerConfig.Url))
+            if (!MasterServerConfig.Enabled
+                || string.IsNullOrEmpty(MasterServerConfig.Url))
                 return;
             // The id is passed by value before the field is cleared. Clearing it also ends
             // HeartbeatLoop's while condition.
@@ -300,8 +300,8 @@ namespace KSP2MultiplayerRedux.Networking
                 "\"version\":\"" + Escape("0.2.7") + "\"," +
                 "\"protocol\":\"" + Escape("3") + "\"," +
                 $"\"players\":{players}," +
-                $"\"maxPlayers\":{KSP2MultiplayerRedux.Networking.MasterServerConfig.MaxPlayers}," +
-                $"\"password\":{(KSP2MultiplayerRedux.Networking.MasterServerConfig.Password ? "true" : "false")}" +
+                $"\"maxPlayers\":{MasterServerConfig.MaxPlayers}," +
+                $"\"password\":{(MasterServerConfig.Password ? "true" : "false")}" +
                 ipJson + "}";
 
             var http = MasterServerConfig.Url.TrimEnd('/');
